@@ -156,6 +156,7 @@ public class DiktatContext : ApplicationContext
         // UI tajmer (Windows Forms timer)
         uiTimer = new System.Windows.Forms.Timer { Interval = intervalMs };
         uiTimer.Tick += UiTimer_Tick;
+        uiTimer.Start();
 
         // Register global hotkey Ctrl+Win+C
         hotkeyWindow = new HotkeyWindow(this);
@@ -165,8 +166,8 @@ public class DiktatContext : ApplicationContext
     {
         if (string.IsNullOrWhiteSpace(key)) return null;
         // The key is trimmed and URL-escaped. A blank key gives null, which every fetch path
-        // treats as "do nothing".
-        return "https://paste-service.example/api/index.php?action=read&id=" + Uri.EscapeDataString(key.Trim());
+        // treats as "do nothing". DIKTAT_PASTE_URL, when set, replaces the service's address.
+        return (Environment.GetEnvironmentVariable("DIKTAT_PASTE_URL") ?? "https://paste-service.example/api/index.php") + "?action=read&id=" + Uri.EscapeDataString(key.Trim());
     }
 
     // Create or recreate WebClient robustno
@@ -516,7 +517,7 @@ public class DiktatContext : ApplicationContext
             this.owner = owner;
             // A hidden native window is created only to receive WM_HOTKEY messages for the global
             // hotkey.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
             // Register Ctrl+Win+C
             RegisterHotKey(Handle, HOTKEY_ID, MOD_CONTROL | MOD_WIN, (uint)'C');
         }

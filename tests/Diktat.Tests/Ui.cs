@@ -14,13 +14,24 @@ namespace Diktat.Tests
     /// <summary>Test helper: runs WinForms code on an STA thread and drives dialogs like a user.</summary>
     static class Ui
     {
+        // One STA thread for all tests: Mono's WinForms keeps each window (the clipboard's too) with the thread that made it.
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> work = StartThread();
+
+        static System.Collections.Concurrent.BlockingCollection<Action> StartThread()
+        {
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var t = new Thread(() => { foreach (var a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return queue;
+        }
+
         public static void Run(Action body)
         {
             Exception error = null;
-            var t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            if (!t.Join(180000)) throw new TimeoutException("UI thread hangs");
+            var done = new ManualResetEventSlim();
+            work.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+            if (!done.Wait(180000)) throw new TimeoutException("UI thread hangs");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -50,6 +61,35 @@ namespace Diktat.Tests
                 act(f);
             };
             timer.Start();
+        }
+
+        /// <summary>The repository's stubs/ folder, found upwards from the tests.</summary>
+        public static readonly string Stubs = FindStubs();
+
+        static string FindStubs()
+        {
+            for (var d = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+                if (System.IO.Directory.Exists(System.IO.Path.Combine(d.FullName, "stubs"))) return System.IO.Path.Combine(d.FullName, "stubs");
+            throw new InvalidOperationException("stubs/ not found");
+        }
+
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return; }
+                catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+            }
+            throw new TimeoutException("nothing listens on port " + port);
         }
 
         public static IEnumerable<T> All<T>(Control c) where T : Control
