@@ -538,7 +538,8 @@ namespace Diktat
                 }
                 catch (Exception ex) { done(ex.Message); }
             };
-            wc.DownloadFileAsync(new Uri(BaseUrl + "ggml-" + model + ".bin"), part);
+            // DIKTAT_MODELL_URL, when set, replaces BaseUrl.
+            wc.DownloadFileAsync(new Uri((Environment.GetEnvironmentVariable("DIKTAT_MODELL_URL") ?? BaseUrl) + "ggml-" + model + ".bin"), part);
             return wc;
         }
     }
