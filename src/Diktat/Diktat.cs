@@ -570,10 +570,10 @@ internal class ReviewForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        // Cancel means the dialog was closed without any button, for example with the close box.
-        // Löschen sets Abort and has already asked, so only this path asks again, and only when
-        // there is text.
-        if (DialogResult == DialogResult.Cancel && txt.Text.Trim().Length > 0)
+        // Cancel means the dialog was closed without any button, for example with the close box
+        // (Mono's WinForms still has None then). Löschen sets Abort and has already asked, so only
+        // this path asks again, and only when there is text.
+        if ((DialogResult == DialogResult.Cancel || DialogResult == DialogResult.None) && txt.Text.Trim().Length > 0)
         {
             if (MessageBox.Show(this, "Text verwerfen, ohne zu senden?", "Diktat", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 e.Cancel = true;

@@ -600,18 +600,19 @@ namespace Diktat
                         // subject.
                         if (!DateTime.TryParse(lines[1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out rec)) rec = DateTime.Now;
                         bool dauerhaft;
-                        fehler = Send(s, lines[0].Trim(), Subject(rec, lines[2]), lines[2], out dauerhaft);
+                        // Kept apart from fehler, so a later success doesn't hide an earlier failure.
+                        string grund = Send(s, lines[0].Trim(), Subject(rec, lines[2]), lines[2], out dauerhaft);
                         // Permanent failures are set aside as ".fehler", so they are no longer
                         // matched by "*.mail", and the rest still goes out.
-                        if (fehler != null && dauerhaft)
+                        if (grund != null && dauerhaft)
                         {
                             try { File.Move(f, Path.ChangeExtension(f, ".fehler")); } catch { }
-                            fehler = "Nicht zustellbar (liegt in " + OutboxDir + "): " + fehler;
+                            fehler = "Nicht zustellbar (liegt in " + OutboxDir + "): " + grund;
                             continue;
                         }
                         // A temporary failure stops the run and leaves this and later files queued
                         // in order.
-                        if (fehler != null) break;
+                        if (grund != null) { fehler = grund; break; }
                         File.Delete(f);
                         sent++;
                     }

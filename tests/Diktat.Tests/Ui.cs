@@ -19,6 +19,8 @@ namespace Diktat.Tests
 
         static System.Collections.Concurrent.BlockingCollection<Action> StartThread()
         {
+            // Mono reads each redirected output of the servers here on a pool thread of its own.
+            ThreadPool.SetMinThreads(32, 32);
             var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
             var t = new Thread(() => { foreach (var a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
@@ -49,12 +51,31 @@ namespace Diktat.Tests
         }
 
         /// <summary>Once a visible form with this title is open (a modal one too), act on it.</summary>
-        public static void When(string title, Action<Form> act)
+        public static void When(string title, Action<Form> act) { When(f => f.Text == title, act); }
+
+        /// <summary>Answers the next message boxes with these buttons, in turn; returns their texts as they come.</summary>
+        public static List<string> Answer(params string[] buttons)
+        {
+            var seen = new List<string>();
+            Form last = null;
+            Action next = null;
+            next = () => When(f => f.GetType().Name == "MessageBoxForm" && f != last, f =>
+            {
+                last = f;
+                seen.Add(Get<string>(f, "msgbox_text"));
+                Click(f, buttons[seen.Count - 1]);
+                if (seen.Count < buttons.Length) next();
+            });
+            next();
+            return seen;
+        }
+
+        public static void When(Func<Form, bool> match, Action<Form> act)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Text == title && x.Visible);
+                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible && match(x));
                 if (f == null) return;
                 timer.Stop();
                 timer.Dispose();
@@ -63,14 +84,34 @@ namespace Diktat.Tests
             timer.Start();
         }
 
-        /// <summary>The repository's stubs/ folder, found upwards from the tests.</summary>
-        public static readonly string Stubs = FindStubs();
+        /// <summary>The repository's root, found upwards from the tests.</summary>
+        public static readonly string Root = FindRoot();
+        public static readonly string Stubs = System.IO.Path.Combine(Root, "stubs");
 
-        static string FindStubs()
+        static string FindRoot()
         {
             for (var d = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                if (System.IO.Directory.Exists(System.IO.Path.Combine(d.FullName, "stubs"))) return System.IO.Path.Combine(d.FullName, "stubs");
+                if (System.IO.Directory.Exists(System.IO.Path.Combine(d.FullName, "stubs"))) return d.FullName;
             throw new InvalidOperationException("stubs/ not found");
+        }
+
+        /// <summary>Starts a program, each line of its output to onLine.</summary>
+        public static Process Start(string file, string args, Action<string> onLine = null)
+        {
+            var p = new Process { StartInfo = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) onLine?.Invoke(e.Data); };
+            p.ErrorDataReceived += (s, e) => { };
+            p.Start();
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            return p;
+        }
+
+        public static void Sh(string command)
+        {
+            var p = Start("bash", "-c \"" + command.Replace("\"", "\\\"") + "\"");
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new InvalidOperationException(command + " failed");
         }
 
         public static int FreePort()
