@@ -531,7 +531,7 @@ internal class ReviewForm : Form
         var btnSend = new Button { Text = "✉  Senden", Width = Px(150), Height = Px(40), BackColor = Color.FromArgb(16, 124, 16), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI Semibold", 12) };
         btnSend.FlatAppearance.BorderSize = 0;
         var btnRetry = new Button { Text = "↺  Wiederholen", Width = Px(150), Height = Px(40), DialogResult = DialogResult.Retry };
-        var btnCancel = new Button { Text = "Löschen", Width = Px(110), Height = Px(40), DialogResult = DialogResult.Abort };
+        var btnCancel = new Button { Text = "Löschen", Width = Px(110), Height = Px(40) };
 
         btnSend.Click += (_, _) =>
         {
@@ -542,10 +542,10 @@ internal class ReviewForm : Form
         };
         btnCancel.Click += (_, _) =>
         {
-            // Setting DialogResult to None undoes the Abort set by the button and keeps the dialog
-            // open.
-            if (MessageBox.Show(this, "Aufnahme und Text löschen?", "Diktat", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                DialogResult = DialogResult.None;
+            // Only "Yes" sets Abort and closes the dialog; "No" keeps it open. (Mono's WinForms
+            // already closes a dialog once a button's DialogResult is set, before this handler.)
+            if (MessageBox.Show(this, "Aufnahme und Text löschen?", "Diktat", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                DialogResult = DialogResult.Abort;
         };
         bottom.Controls.AddRange(new Control[] { btnSend, btnRetry, btnCancel });
 

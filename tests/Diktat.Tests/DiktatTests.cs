@@ -320,14 +320,29 @@ namespace Diktat.Tests
                 Assert.True(Recorder(f).IsRecording);
                 Recorder(f).Stop();
 
+                // "No" keeps the dialog open: it is still there for the second try, which "Yes" ends.
                 List<string> asked = null;
-                Ui.When("Diktat – Text prüfen", r => { asked = Ui.Answer("No", "Yes"); Ui.Click(r, "Löschen"); Ui.Click(r, "Löschen"); });
+                bool stayed = false;
+                Ui.When("Diktat – Text prüfen", r =>
+                {
+                    asked = Ui.Answer("No", "Yes");
+                    Ui.Click(r, "Löschen");
+                    Ui.When(x => x == r, x => { stayed = true; Ui.Click(x, "Löschen"); });
+                });
                 Ui.Call(f, "Review", "zweiter Text", "chef@example.org", DateTime.Now);
+                Assert.True(stayed);
                 Assert.Equal(new[] { "Aufnahme und Text löschen?", "Aufnahme und Text löschen?" }, asked);
                 Assert.Equal("Gelöscht.", Status(f));
 
-                Ui.When("Diktat – Text prüfen", r => { asked = Ui.Answer("No", "Yes"); r.Close(); r.Close(); });
+                stayed = false;
+                Ui.When("Diktat – Text prüfen", r =>
+                {
+                    asked = Ui.Answer("No", "Yes");
+                    r.Close();
+                    Ui.When(x => x == r, x => { stayed = true; x.Close(); });
+                });
                 Ui.Call(f, "Review", "dritter Text", "chef@example.org", DateTime.Now);
+                Assert.True(stayed);
                 Assert.Equal(new[] { "Text verwerfen, ohne zu senden?", "Text verwerfen, ohne zu senden?" }, asked);
                 Assert.Equal(0, Mail.Pending);
             });
