@@ -5,7 +5,8 @@
 #   is made; DIKTAT_MODELL_URL points the program at it;
 # - the mail server: Debian's aiosmtpd (Debian's /usr/bin/python3) on 127.0.0.1:DIKTAT_SMTP_PORT (default 8025), printing each mail;
 # - the speech engine stand-in diktat-whisper.exe, linked beside Diktat.exe;
-# - the microphone stand-in libwinmm.so (beside Diktat.exe), fed from the WAV that DIKTAT_MIKROFON names.
+# - the microphone stand-in libwinmm.so (beside Diktat.exe), fed from the WAV that DIKTAT_MIKROFON names;
+# - ALSA's null device as the speaker where there is no sound card (stubs/asound.conf).
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 bin="$here/../src/Diktat/bin/Debug/net48"
@@ -25,5 +26,6 @@ trap 'kill $pids 2>/dev/null' EXIT
 ln -sf "$here/diktat-whisper.exe" "$bin/diktat-whisper.exe"
 export DIKTAT_MODELL_URL=${DIKTAT_MODELL_URL:-http://127.0.0.1:$hub_port/}
 export DIKTAT_MIKROFON=${DIKTAT_MIKROFON:-}
+[ -e /proc/asound/card0 ] || export ALSA_CONFIG_PATH="$here/asound.conf"
 echo "Mail server: 127.0.0.1 port $smtp_port, STARTTLS off. Microphone: ${DIKTAT_MIKROFON:-(none)}"
 cd "$bin" && mono Diktat.exe

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the tray program on this machine's X display, with what it needs from stubs/: the paste service
 # stand-in on 127.0.0.1 (port DIKTAT_PASTE_PORT, default 8765; one file a code in DIKTAT_PASTE_DIR,
-# default ~/diktat-paste), Debian's trayer where no system tray runs yet, and libuser32.so beside DiktatTray.exe.
+# default ~/diktat-paste), Debian's trayer where no system tray runs yet, libuser32.so beside DiktatTray.exe,
+# and ALSA's null device as the speaker where there is no sound card.
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 port=${DIKTAT_PASTE_PORT:-8765}
@@ -15,5 +16,7 @@ if [ "$tray_owner" = 0 ]; then
   pids="$pids $!"
 fi
 trap 'kill $pids 2>/dev/null' EXIT
+# Without a sound card, the beep plays into ALSA's null device (stubs/asound.conf).
+[ -e /proc/asound/card0 ] || export ALSA_CONFIG_PATH="$here/asound.conf"
 export DIKTAT_PASTE_URL=${DIKTAT_PASTE_URL:-http://127.0.0.1:$port/api/index.php}
 cd "$here/../src/bin/Debug/net48" && mono DiktatTray.exe

@@ -14,20 +14,6 @@ namespace Diktat.Tests
     /// <summary>Test helper: runs WinForms code on an STA thread and drives dialogs like a user.</summary>
     static class Ui
     {
-        // One STA thread for all tests: Mono's WinForms keeps each window (the clipboard's too) with the thread that made it.
-        static readonly System.Collections.Concurrent.BlockingCollection<Action> work = StartThread();
-
-        static System.Collections.Concurrent.BlockingCollection<Action> StartThread()
-        {
-            // Mono reads each redirected output of the servers here on a pool thread of its own.
-            ThreadPool.SetMinThreads(32, 32);
-            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
-            var t = new Thread(() => { foreach (var a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            return queue;
-        }
-
         public static void Run(Action body)
         {
             Exception error = null;
@@ -112,6 +98,20 @@ namespace Diktat.Tests
             var p = Start("bash", "-c \"" + command.Replace("\"", "\\\"") + "\"");
             p.WaitForExit();
             if (p.ExitCode != 0) throw new InvalidOperationException(command + " failed");
+        }
+
+        // One STA thread for all tests: Mono's WinForms keeps each window (the clipboard's too) with the thread that made it.
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> work = StartThread();
+
+        static System.Collections.Concurrent.BlockingCollection<Action> StartThread()
+        {
+            // The programs' sounds go to the stand-in speaker, as with the start scripts.
+            Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", System.IO.Path.Combine(Stubs, "asound.conf"));
+            var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+            var t = new Thread(() => { foreach (var a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return queue;
         }
 
         public static int FreePort()
