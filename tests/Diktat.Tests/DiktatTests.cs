@@ -222,6 +222,10 @@ namespace Diktat.Tests
                 Assert.True(Ui.Until(() => time.Text.EndsWith("(pausiert)")), time.Text);
                 Ui.Click(f, "►  Weiter");
                 Assert.False(Recorder(f).Paused);
+                Ui.Click(f, "‖  Pause");
+                Assert.True(Recorder(f).Paused);
+                Key(f, Keys.F8);
+                Assert.False(Recorder(f).Paused);
                 Ui.Until(() => false, 3800);
                 Assert.Matches("^0:0[3-5]$", time.Text);
                 Assert.True(Ui.Get<float>(f, "maxLevel") > 0.1f);
