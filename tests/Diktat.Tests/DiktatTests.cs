@@ -35,9 +35,8 @@ namespace Diktat.Tests
 
         public void StartSmtp()
         {
-            var psi = "-u -m aiosmtpd -n -l 127.0.0.1:" + SmtpPort + " -c smtp_handler.Handler";
             Environment.SetEnvironmentVariable("PYTHONPATH", Path.Combine(Ui.Root, "tests", "Diktat.Tests"));
-            smtp = Ui.Start("/usr/bin/python3", psi, line => { lock (mails) mails.Add(line); });
+            smtp = Ui.Start("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:" + SmtpPort + " -c smtp_handler.Handler", line => { lock (mails) mails.Add(line); });
             Ui.WaitForPort(SmtpPort);
         }
 

@@ -2,10 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -22,9 +20,7 @@ namespace Diktat.Tests
         public PasteService()
         {
             int port = Ui.FreePort();
-            process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Ui.Stubs, "paste_service.py") + "\" " + port + " \"" + Folder + "\"") { UseShellExecute = false, RedirectStandardError = true });
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginErrorReadLine();
+            process = Ui.Start("python3", "\"" + Path.Combine(Ui.Stubs, "paste_service.py") + "\" " + port + " \"" + Folder + "\"");
             Ui.WaitForPort(port);
             Url = "http://127.0.0.1:" + port + "/api/index.php";
         }
