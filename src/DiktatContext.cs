@@ -178,9 +178,11 @@ public class DiktatContext : ApplicationContext
             if (wc != null)
             {
                 // The handler is detached before disposal, so the old client can't raise
-                // completions into this instance.
+                // completions into this instance. Its request can't clear the flag then, so it is
+                // cleared here.
                 wc.DownloadStringCompleted -= Wc_DownloadStringCompleted;
                 wc.Dispose();
+                downloadInProgress = false;
             }
 
             wc = new WebClient();
@@ -303,8 +305,8 @@ public class DiktatContext : ApplicationContext
             try
             {
                 // This is the fallback for bodies the serializer rejects. It captures from "text":
-                // up to the next double quote and then unescapes sequences like \n.
-                var m = Regex.Match(json, "\"text\"\\s*:\\s*\"([\\s\\S]*?)\"", RegexOptions.Singleline);
+                // up to the next unescaped double quote and then unescapes sequences like \n.
+                var m = Regex.Match(json, "\"text\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\[\\s\\S])*)\"", RegexOptions.Singleline);
                 if (m.Success) return Regex.Unescape(m.Groups[1].Value);
             }
             catch { }

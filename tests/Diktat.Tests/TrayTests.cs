@@ -155,11 +155,16 @@ namespace Diktat.Tests
         [Fact]
         public void MenuChangesTheCodeAndAnEmptyCodeStopsFetching()
         {
-            service.Put("alt", "vom alten Kod");
             service.Put("neu", "vom neuen Kod");
             StorePlain("alt");
+            // The old code's service never answers, so its fetch is still under way when the code changes.
+            var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            Environment.SetEnvironmentVariable("DIKTAT_PASTE_URL", "http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port + "/api/index.php");
             Run(tray =>
             {
+                Ui.Call(tray, "FetchNow");
+                Environment.SetEnvironmentVariable("DIKTAT_PASTE_URL", service.Url);
                 var menu = Ui.Get<NotifyIcon>(tray, "tray").ContextMenu.MenuItems;
                 Assert.Equal(new[] { "Aktivacioni kod", "Zatvorite Diktat" }, menu.Cast<MenuItem>().Select(m => m.Text));
                 AnswerCode("neu");
@@ -173,6 +178,7 @@ namespace Diktat.Tests
                 service.Put("neu", "nicht mehr");
                 Assert.False(ClipboardIs("nicht mehr", 3500));
             });
+            silent.Stop();
         }
 
         [Fact]
