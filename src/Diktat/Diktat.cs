@@ -299,9 +299,9 @@ internal class MainForm : Form
                     // Aufnahme nicht verlieren: wird in den Postausgang-Ordner verschoben
                     string wavPath = Path.Combine(Mail.OutboxDir, "nicht-erkannt-" + recorded.ToString("yyyyMMdd-HHmmss-fff") + ".wav");
                     // The timestamp includes milliseconds, so two failed recordings made in the
-                    // same second get different file names.
+                    // same second get different file names. If it can't be moved, it stays at tmp.
                     try { Directory.CreateDirectory(Mail.OutboxDir); File.Move(tmp, wavPath); }
-                    catch { }
+                    catch { wavPath = tmp; }
                     SetStatus(error + "\nDie Aufnahme liegt in " + wavPath, true);
                     return;
                 }

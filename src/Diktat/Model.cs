@@ -268,7 +268,7 @@ namespace Diktat
             // With CALLBACK_EVENT the driver signals evt whenever a buffer is filled. That is what
             // wakes Loop.
             int m = waveInOpen(out handle, WAVE_MAPPER, ref fmt, evt.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, CALLBACK_EVENT);
-            if (m != 0) throw new InvalidOperationException("Mikrofon konnte nicht geöffnet werden (Fehler " + m + ").\nPrüfe unter Einstellungen > Datenschutz > Mikrofon, ob Desktop-Apps zugreifen dürfen.");
+            if (m != 0) { evt.Close(); throw new InvalidOperationException("Mikrofon konnte nicht geöffnet werden (Fehler " + m + ").\nPrüfe unter Einstellungen > Datenschutz > Mikrofon, ob Desktop-Apps zugreifen dürfen."); }
 
             headers = new IntPtr[BufferCount];
             for (int i = 0; i < BufferCount; i++)
