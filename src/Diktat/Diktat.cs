@@ -330,12 +330,12 @@ internal class MainForm : Form
             settings.Save();
             LoadCatalog();
 
-            try { Mail.Queue(rcpt, recorded, form.Text2); }
+            try { Mail.Queue(rcpt, recorded, form.MessageText); }
             catch (Exception ex)
             {
                 // If the text cannot be queued, it goes to the clipboard so the dictation is not
                 // lost.
-                try { Clipboard.SetText(form.Text2); } catch { }
+                try { Clipboard.SetText(form.MessageText); } catch { }
                 SetStatus("Konnte nicht speichern: " + ex.Message + "\nDer Text liegt in der Zwischenablage.", true);
                 return;
             }
@@ -537,7 +537,7 @@ internal class ReviewForm : Form
         {
             if (!Mail.Valid(Recipient)) { MessageBox.Show(this, "Bitte eine gültige E-Mail-Adresse eintragen.", "Diktat"); return; }
             // An empty text cannot be sent. The user must choose Wiederholen or Löschen.
-            if (Text2.Length == 0) { MessageBox.Show(this, "Kein Text – „Wiederholen“ oder „Löschen“.", "Diktat"); return; }
+            if (MessageText.Length == 0) { MessageBox.Show(this, "Kein Text – „Wiederholen“ oder „Löschen“.", "Diktat"); return; }
             DialogResult = DialogResult.OK;
         };
         btnCancel.Click += (_, _) =>
@@ -566,7 +566,7 @@ internal class ReviewForm : Form
     /// <summary>
     /// The text is trimmed and Windows line breaks become "\n" before it is sent.
     /// </summary>
-    public string Text2 => txt.Text.Trim().Replace("\r\n", "\n");
+    public string MessageText => txt.Text.Trim().Replace("\r\n", "\n");
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
