@@ -42,7 +42,7 @@ internal class MainForm : Form
         int m = Px(16);
         int w = ClientSize.Width - 2 * m;
 
-        var lblRec = new Label { Text = "Text per E-Mail an:", AutoSize = true, Location = new Point(m, m) };
+        var lblRecipient = new Label { Text = "Text per E-Mail an:", AutoSize = true, Location = new Point(m, m) };
         cmbRecipient = new ComboBox
         {
             Location = new Point(m, m + Px(26)), Width = w, Font = new Font("Segoe UI", 12),
@@ -109,7 +109,7 @@ internal class MainForm : Form
         };
         btnRecipients.Click += (_, _) => EditCatalog();
 
-        Controls.AddRange(new Control[] { lblRec, cmbRecipient, btnRecord, btnPause, lblTime, barLevel, barWork, lblStatus, btnSettings, btnRecipients });
+        Controls.AddRange(new Control[] { lblRecipient, cmbRecipient, btnRecord, btnPause, lblTime, barLevel, barWork, lblStatus, btnSettings, btnRecipients });
 
         uiTimer.Interval = 100;
         uiTimer.Tick += (_, _) => UpdateRecordingUi();
