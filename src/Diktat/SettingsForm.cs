@@ -39,16 +39,16 @@ namespace Diktat
             int w = ClientSize.Width - pad * 2;
             int y = pad;
 
-            Func<string, int, Label> L = (t, yy) => new Label
+            Func<string, int, Label> Heading = (text, top) => new Label
             {
-                Text = t,
+                Text = text,
                 AutoSize = true,
-                Location = new Point(pad, yy),
+                Location = new Point(pad, top),
                 Font = new Font("Segoe UI Semibold", 11f),
             };
 
             // ---- Spracherkennung ----
-            Controls.Add(L("Spracherkennung (läuft auf diesem Gerät)", y));
+            Controls.Add(Heading("Spracherkennung (läuft auf diesem Gerät)", y));
             y += px(30);
 
             cmbModel = new ComboBox
@@ -95,7 +95,7 @@ namespace Diktat
             btnLoad.Click += (a, d) => LoadModel();
 
             // ---- E-Mail ----
-            Controls.Add(L("E-Mail-Versand (SMTP)", y));
+            Controls.Add(Heading("E-Mail-Versand (SMTP)", y));
             y += px(30);
 
             // Each call adds a label and a text box at the current y and then moves y down by one
