@@ -91,8 +91,8 @@ namespace Diktat
             Controls.Add(bar);
             y += px(30);
 
-            cmbModel.SelectedIndexChanged += (a, d) => UpdateModel();
-            btnLoad.Click += (a, d) => LoadModel();
+            cmbModel.SelectedIndexChanged += (_, _) => UpdateModel();
+            btnLoad.Click += (_, _) => LoadModel();
 
             // ---- E-Mail ----
             Controls.Add(Heading("E-Mail-Versand (SMTP)", y));
@@ -160,7 +160,7 @@ namespace Diktat
             // Save is placed relative to Cancel, so it must be positioned after Cancel.
             btnSave.Location = new Point(btnCancel.Left - px(108), btnCancel.Top);
 
-            btnTest.Click += (a, d) =>
+            btnTest.Click += (_, _) =>
             {
                 // Apply writes the typed values into settings before sending, so the test uses the
                 // current input. Those values stay in settings even if the dialog is later
@@ -180,7 +180,7 @@ namespace Diktat
             };
             // The dialog closes with OK only when validation passed. Otherwise it stays open with
             // the message shown.
-            btnSave.Click += (a, d) => { if (Apply()) DialogResult = DialogResult.OK; };
+            btnSave.Click += (_, _) => { if (Apply()) DialogResult = DialogResult.OK; };
 
             Controls.AddRange(new Control[] { btnTest, btnSave, btnCancel });
             AcceptButton = btnSave;
