@@ -291,9 +291,7 @@ public class DiktatContext : ApplicationContext
         if (string.IsNullOrEmpty(json)) return "";
         try
         {
-            var ser = new JavaScriptSerializer();
-            var obj = ser.DeserializeObject(json);
-            var dict = obj as IDictionary;
+            var dict = new JavaScriptSerializer().DeserializeObject(json) as IDictionary;
             if (dict != null && dict.Contains("text"))
             {
                 var val = dict["text"];
@@ -521,7 +519,7 @@ public class DiktatContext : ApplicationContext
             // hotkey.
             CreateHandle(new CreateParams { Caption = "" });
             // Register Ctrl+Win+C
-            RegisterHotKey(Handle, HOTKEY_ID, MOD_CONTROL | MOD_WIN, (uint)'C');
+            RegisterHotKey(Handle, HOTKEY_ID, MOD_CONTROL | MOD_WIN, 'C');
         }
 
         protected override void WndProc(ref Message m)
