@@ -635,8 +635,7 @@ namespace Diktat
 
         public static string Send(Settings s, string to, string subject, string body)
         {
-            bool d;
-            return Send(s, to, subject, body, out d);
+            return Send(s, to, subject, body, out _);
         }
 
         /// <summary>Sendet und gibt null bei Erfolg zurück, sonst eine Fehlermeldung. permanent = true: die Nachricht ist nicht zustellbar (falsche Adresse), erneutes Versuchen hilft nicht.</summary>
